@@ -809,7 +809,7 @@ namespace CodeFusion
                         }
                         else
                         {
-                            theEntry = allData[i, parameters.ColNoLabel - 1].Trim('\'').Trim('"');// all values in txt are enclosed in double quote. Remove double quote before autocoding.
+                            theEntry = allData[i, parameters.ColNoLabel - 1]?.Trim('\'').Trim('"');// all values in txt are enclosed in double quote. Remove double quote before autocoding.
                         }
 
                         if (parameters.MappingMode)

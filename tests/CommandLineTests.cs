@@ -58,7 +58,7 @@ public class CommandLineTests
         run.Write("concepts.txt", string.Join("\n",
             "Id\tTerm\tType",
             "C1\tType 2 diabetes mellitus\tpreferred", "C1\tNIDDM\tsynonym", "C2\tt2dm\tpreferred",
-            "C3\tAsthma\tpreferred",
+            "C3\tAsthma\tpreferred", "",
             "C4\tOsteoarthritis of knee\tpreferred", "C4\tLeft knee osteoarthritis\tsynonym",
             "C5\tLeft knee osteoarthritis\tpreferred", "C5\tMigraine\tsynonym",
             "C6\tLeft knee osteoarthritis\tpreferred", "C6\tFracture of right femur\tsynonym",
