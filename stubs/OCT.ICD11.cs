@@ -29,7 +29,6 @@ namespace OCT.ICD11
     {
         private readonly ReleaseContent _content;
 
-        public string ReleaseId => _content.ReleaseId;
         public List<string> LinearizationIds { get; }
         public List<Language> Languages { get; }
 

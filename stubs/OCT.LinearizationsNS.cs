@@ -6,8 +6,6 @@ namespace OCT.LinearizationsNS
 {
     public interface ILinearization : IOntology
     {
-        string LinearizationId { get; }
-        string ReleaseId { get; }
         IOntology Foundation { get; }
         /// <summary>The linearization URI, with its release id, of a foundation URI.</summary>
         string GetLinearizationUri(string foundationUri);

@@ -34,7 +34,6 @@ namespace OCT.NewIndex.Interface
     public interface IIndex
     {
         IOntology Classification { get; }
-        Language Language { get; }
         IReadOnlyList<IndexTerm> Terms { get; }
     }
 }
