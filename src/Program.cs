@@ -653,6 +653,13 @@ namespace CodeFusion
 
         private static void PrepareOutputFiles(CodeFusionParams parameters)
         {
+            // A web UI run after a failed one starts from scratch
+            columnHeaders.Clear();
+            outputColumnsCount = 0;
+            isExcelFile = false;
+            _conceptMatchDictionary.Clear();
+            _reverseMapDictionary.Clear();
+
             columnHeaders.Add("MatchLevel");
             outputColumnsCount++;
 
@@ -820,7 +827,7 @@ namespace CodeFusion
                             }
                             else
                             {
-                                id = allData[i, parameters.IdColumnNo - 1].Trim('\'').Trim('"');// all values in txt are enclosed in double quote. Remove double quote before autocoding.
+                                id = (allData[i, parameters.IdColumnNo - 1] ?? "").Trim('\'').Trim('"');// all values in txt are enclosed in double quote. Remove double quote before autocoding.
                             }
                         }
                     }
@@ -1282,8 +1289,8 @@ namespace CodeFusion
                 // Shutdown app after completion
                 if (result.status == "completed")
                 {
-                    // Delay shutdown to allow final response to be sent
-                    Task.Delay(2000).ContinueWith(_ => lifetime.StopApplication());
+                    // Delay shutdown to allow final response to be sent, and until the run has written all its files
+                    Task.Delay(2000).ContinueWith(_ => { SpinWait.SpinUntil(() => !_isProcessing); lifetime.StopApplication(); });
                     return Results.Ok(result);
                 }
 
@@ -1427,6 +1434,12 @@ namespace CodeFusion
             {
                 try
                 {
+                    // One run at a time: the runs share the static data, writers and dictionaries
+                    if (_isProcessing)
+                    {
+                        return Results.BadRequest(new { success = false, message = "A file is already being processed" });
+                    }
+
                     // Build CodeFusionParams from request
                     var parameters = new CodeFusionParams
                     {

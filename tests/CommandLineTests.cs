@@ -91,6 +91,11 @@ public class CommandLineTests
         using var workbook = new XLWorkbook(Path.Combine(run.Dir, "concepts-mapping.xlsx"));
         Assert.Equal(rows.Count, workbook.Worksheet(1).LastRowUsed()!.RowNumber());
         Assert.Equal("GoodMatch", workbook.Worksheet(1).Cell(rows.FindIndex(r => r[0] == "Mapping" && r[1] == "C3") + 1, 4).GetString());
+
+        // a row that ends before the id column gets an empty id
+        run.Write("short.txt", "Term\tId\nAsthma\tA1\nCholera\n");
+        run.Code("short.txt", "--version 2024 --columnNo 1 --mappingMode --idColumnNo 2");
+        Assert.Equal(["A1", ""], run.Table("short-mapping.txt").Where(r => r[0] == "Mapping").Select(r => r[1]));
     }
 
     [Fact]

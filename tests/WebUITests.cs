@@ -10,7 +10,8 @@ public class WebUITests
     public async Task RunsAFileOfTheCodeFusionFilesFolderAndStopsWhenCompleted()
     {
         using var run = new ProgramRun();
-        string input = run.Write("terms.txt", "Term\nAsthma\n");
+        string input = run.Write("terms.txt", "Term\tId\nAsthma\tA1\n" + string.Concat(Enumerable.Range(0, 100_000).Select(i => $"unknown term {i}\tC{i}\n")));
+        string notAWorkbook = run.Write("terms.xlsx", "Term\nAsthma\n");
         using var server = ProgramRun.Start($"--ui --codeFusionFilesFolder {run.Dir}");
         try
         {
@@ -25,8 +26,18 @@ public class WebUITests
             Assert.Contains("<script>window.SERVER_INSTANCE_ID = '", page);
             Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync("/api/files?path=../")).StatusCode);
 
-            var start = await http.PostAsJsonAsync("/api/process",
-                new { InputFile = input, FileContainsHeader = true, ColNoLabel = 1, Version = "2024", Source = "MMS", Language = "en" });
+            object Request(string file) => new { InputFile = file, FileContainsHeader = true, ColNoLabel = 1, Version = "2024", Source = "MMS", Language = "en", MappingMode = true, IdColumn = 2 };
+            Assert.True((await http.PostAsJsonAsync("/api/process", Request(notAWorkbook))).IsSuccessStatusCode);
+            var busy = await http.PostAsJsonAsync("/api/process", Request(input));
+            Assert.Contains("A file is already being processed", await busy.Content.ReadAsStringAsync());
+
+            // once the failed run has ended, the next one starts from scratch
+            HttpResponseMessage start;
+            for (int tries = 0; !(start = await http.PostAsJsonAsync("/api/process", Request(input))).IsSuccessStatusCode && tries < 50; tries++)
+            {
+                await Task.Delay(200);
+            }
+
             Assert.True(start.IsSuccessStatusCode, await start.Content.ReadAsStringAsync());
 
             JsonElement progress = default;
@@ -39,8 +50,11 @@ public class WebUITests
             }
 
             Assert.Equal(Path.Combine(run.Dir, "terms-checked.txt"), progress.GetProperty("outputFileName").GetString());
-            Assert.Equal(["Asthma", "ExactMatch", "1", "Entity", "Asthma"], run.Table("terms-checked.txt")[1][..5]);
-            Assert.True(server.WaitForExit(15_000), "the server did not stop after the run was completed");
+            var rows = run.Table("terms-checked.txt");
+            Assert.Equal(["Term", "Id", "MatchLevel", "Score", "MatchType", "bestMatchPhrase", "LinearizationURI", "code", "FoundationURI"], rows[0]);
+            Assert.Equal(["Asthma", "A1", "ExactMatch", "1", "Entity", "Asthma"], rows[1][..6]);
+            Assert.True(server.WaitForExit(60_000), "the server did not stop after the run was completed");
+            Assert.True(File.Exists(Path.Combine(run.Dir, "terms-mapping.xlsx")), "the server stopped before the mapping files were written");
         }
         finally
         {
