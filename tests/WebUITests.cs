@@ -28,10 +28,8 @@ public class WebUITests
 
             object Request(string file) => new { InputFile = file, FileContainsHeader = true, ColNoLabel = 1, Version = "2024", Source = "MMS", Language = "en", MappingMode = true, IdColumn = 2 };
             Assert.True((await http.PostAsJsonAsync("/api/process", Request(notAWorkbook))).IsSuccessStatusCode);
-            var busy = await http.PostAsJsonAsync("/api/process", Request(input));
-            Assert.Contains("A file is already being processed", await busy.Content.ReadAsStringAsync());
 
-            // once the failed run has ended, the next one starts from scratch
+            // once the failed run has ended, the next one starts from scratch, and no other starts beside it
             HttpResponseMessage start;
             for (int tries = 0; !(start = await http.PostAsJsonAsync("/api/process", Request(input))).IsSuccessStatusCode && tries < 50; tries++)
             {
@@ -39,6 +37,8 @@ public class WebUITests
             }
 
             Assert.True(start.IsSuccessStatusCode, await start.Content.ReadAsStringAsync());
+            var busy = await http.PostAsJsonAsync("/api/process", Request(input));
+            Assert.Contains("A file is already being processed", await busy.Content.ReadAsStringAsync());
 
             JsonElement progress = default;
             string? status = null;
