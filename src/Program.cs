@@ -923,28 +923,28 @@ namespace CodeFusion
 
             if (parameters.MappingMode)
             {
-                foreach (var pieae in _allMatches)
+                foreach (var mappingPiece in _allMatches)
                 {
-                    if (pieae == null)
+                    if (mappingPiece == null)
                     {
                         continue;
                     }
 
-                    if (_conceptMatchDictionary.ContainsKey(pieae.ExternalEntityConceptId) == false)
+                    if (_conceptMatchDictionary.ContainsKey(mappingPiece.ExternalEntityConceptId) == false)
                     {
-                        _conceptMatchDictionary[pieae.ExternalEntityConceptId] = new List<SingleMappingPiece>();
+                        _conceptMatchDictionary[mappingPiece.ExternalEntityConceptId] = new List<SingleMappingPiece>();
                     }
 
-                    _conceptMatchDictionary[pieae.ExternalEntityConceptId].Add(pieae);
+                    _conceptMatchDictionary[mappingPiece.ExternalEntityConceptId].Add(mappingPiece);
 
-                    if (pieae.TheAutoCodingSearchResult.MatchLevel != MatchLevelEnum.NoMatch)
+                    if (mappingPiece.TheAutoCodingSearchResult.MatchLevel != MatchLevelEnum.NoMatch)
                     {
-                        if (_reverseMapDictionary.ContainsKey(pieae.TheAutoCodingSearchResult.FoundationURI) == false)
+                        if (_reverseMapDictionary.ContainsKey(mappingPiece.TheAutoCodingSearchResult.FoundationURI) == false)
                         {
-                            _reverseMapDictionary[pieae.TheAutoCodingSearchResult.FoundationURI] = new List<SingleMappingPiece>();
+                            _reverseMapDictionary[mappingPiece.TheAutoCodingSearchResult.FoundationURI] = new List<SingleMappingPiece>();
                         }
 
-                        _reverseMapDictionary[pieae.TheAutoCodingSearchResult.FoundationURI].Add(pieae);
+                        _reverseMapDictionary[mappingPiece.TheAutoCodingSearchResult.FoundationURI].Add(mappingPiece);
                     }
                 }
             }
