@@ -322,24 +322,24 @@ namespace CodeFusion
                 {
                     mapSource = "???";
 
-                    int numberOfUniqueNonpostcoordinatedFoundationMatches = 0;
-                    int numberOfOtherMatches = 0;
+                    int numberOfPostcoordinatedFoundationMatches = 0;
+                    int numberOfSimpleFoundationMatches = 0;
 
                     foreach (var uri in distinctUriHashSets)
                     {
                         if (uri.Count() > 1) //Postcoordinated match
                         {
-                            numberOfUniqueNonpostcoordinatedFoundationMatches++;
+                            numberOfPostcoordinatedFoundationMatches++;
                         }
                         else
                         {
-                            numberOfOtherMatches++;
+                            numberOfSimpleFoundationMatches++;
                         }
                     }
 
                     List<(string Original, HashSet<string> Set)> allSets = null;
                     bool foundGoodMatch = false;
-                    if (numberOfUniqueNonpostcoordinatedFoundationMatches > 0)
+                    if (numberOfPostcoordinatedFoundationMatches > 0)
                     {
                         allSets = distinctFoundationURIs.Select(uri => (uri, UriParts(uri))).ToList();
                         var common = FindCommonHashSet(allSets);
@@ -347,7 +347,7 @@ namespace CodeFusion
 
                         // If there is precisely one set encode with just one concept and also maximum one encoded with multiple concepts
                         // and common is empty, then use that one encoded with just one concept
-                        if (Original == null && Set == null && numberOfOtherMatches == 1)
+                        if (Original == null && Set == null && numberOfSimpleFoundationMatches == 1)
                         {
                             var simpleMatch = allSets
                                 .Where(c => c.Set.Count == 1)
@@ -378,11 +378,11 @@ namespace CodeFusion
                     if (!foundGoodMatch)
                     {
                         // Conflicting matches, there are multioption and single option matches
-                        if ((numberOfUniqueNonpostcoordinatedFoundationMatches > 0) && (numberOfOtherMatches > 0))
+                        if ((numberOfPostcoordinatedFoundationMatches > 0) && (numberOfSimpleFoundationMatches > 0))
                         {
                             mappingMatchLevel = MappingMatchLevelEnum.ConflictingGoodMatch_MultipleFoundationMatchesForSameExternalConcept_MixedFoundationConcepts;
                         }
-                        else if (numberOfUniqueNonpostcoordinatedFoundationMatches > 0) // There are only multioption matches
+                        else if (numberOfPostcoordinatedFoundationMatches > 0) // There are only multioption matches
                         {
                             mappingMatchLevel = MappingMatchLevelEnum.ConflictingGoodMatch_MultipleFoundationMatchesForSameExternalConcept_PostcoordinatedFoundationConcepts;
                         }
