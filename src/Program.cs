@@ -1409,8 +1409,8 @@ namespace CodeFusion
                     string parentPath = null;
                     if (!string.IsNullOrEmpty(relativePath))
                     {
-                        var parts = Path.GetDirectoryName(relativePath);
-                        parentPath = string.IsNullOrEmpty(parts) ? "" : parts;
+                        var parentFolder = Path.GetDirectoryName(relativePath);
+                        parentPath = string.IsNullOrEmpty(parentFolder) ? "" : parentFolder;
                     }
                     
                     return Results.Ok(new 
