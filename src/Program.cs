@@ -1784,9 +1784,9 @@ namespace CodeFusion
                 }
                 else
                 {
-                    var spaceIdx = cmdValue.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-                    if (spaceIdx < 0) return false;
-                    exePath = cmdValue.Substring(0, spaceIdx + 4);
+                    var exeIndex = cmdValue.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+                    if (exeIndex < 0) return false;
+                    exePath = cmdValue.Substring(0, exeIndex + 4);
                 }
 
                 if (!System.IO.File.Exists(exePath))
